@@ -35,8 +35,8 @@ namespace KORA
         // 참 = 켜기, 거짓 = 끄기, 없음 = 불명
         static bool? OnOff(string s)
         {
-            if (M(s, "끄|꺼|중지|정지|해제|접|넣|삭제|내려|off")) return false;
-            if (M(s, "켜|펴|돌려|작동|가동|전개|시작|내놔|올려|on")) return true;
+            if (M(s, "끄|꺼|중지|정지|해제|접|넣|삭제|올려|off")) return false;
+            if (M(s, "켜|펴|돌려|작동|가동|전개|시작|내놔|내려|on")) return true;
             return null;
         }
 
@@ -73,11 +73,11 @@ namespace KORA
         {
             string low = s.ToLowerInvariant();
             if (LooksLikeQuestion(s)) return false;
-            if (M(low, "")) return true;
-            if (M(low, "") && OnOff(low).HasValue) return true;
-            if (M(low, "") && M(low, "")) return true;
-            if (M(low, "")) return true;
-            if (M(low, "")) return true;
+            if (M(low, "(스로틀|추력|출력)\\D*\\d|풀\\s*스로틀|스테이지|stage")) return true;
+            if (M(low, "sas|rcs|낙하산|parachute|태양|solar|기어|착륙\\s*다리|gear|조명|라이트|light|브레이크|brake") && OnOff(low).HasValue) return true;
+            if (M(low, "순행|프로그레이드|역행|retrograde|노멀|normal|방사|radial|타겟|target|기동\\s*방향|maneuver") && M(low, "돌려|향해|맞춰|고정|point")) return true;
+            if (M(low, "궤도|발사|launch|원궤도|circ|원지점|근지점|apoapsis|periapsis|노드|착륙|내려앉")) return true;
+            if (M(low, "액션\\s*그룹|group|그룹|중단|멈춰|비상|abort")) return true;
             return false;
         }
 
@@ -192,7 +192,7 @@ namespace KORA
                 return "몇 번 액션 그룹일까요? 예: 액션 그룹 3";
             }
             if (M(low, "안티노멀|^반노멀")) return busy ? BusyMessage() : Controls.Point(v, VesselAutopilot.AutopilotMode.Antinormal);
-            if (M(low, "")) return busy ? BusyMessage() : Controls.Point(v, VesselAutopilot.AutopilotMode.AntiTarget);
+            if (M(low, "안티\\s*타겟|반\\s*타겟|anti\\s*-?\\s*target")) return busy ? BusyMessage() : Controls.Point(v, VesselAutopilot.AutopilotMode.AntiTarget);
             if (M(low, "순행|프로그레이드"))
                 return busy ? BusyMessage() : Controls.Point(v, VesselAutopilot.AutopilotMode.Prograde);
             if (M(low, "역행|retrograde"))
@@ -201,7 +201,7 @@ namespace KORA
             if (M(low, "방사.{0,3}내측|radial\\s*i")) return busy ? BusyMessage() : Controls.Point(v, VesselAutopilot.AutopilotMode.RadialIn);
             if (M(low, "방사.{0,3}외측|radial\\s*o")) return busy ? BusyMessage() : Controls.Point(v, VesselAutopilot.AutopilotMode.RadialOut);
             if (M(low, "목표\\s*차단|타겟\\s*차단|target$")) return busy ? BusyMessage() : Controls.Point(v, VesselAutopilot.AutopilotMode.Target);
-            if (M(low, "")) return busy ? BusyMessage() : Controls.Point(v, VesselAutopilot.AutopilotMode.Maneuver);
+            if (M(low, "기동\\s*방향|maneuver")) return busy ? BusyMessage() : Controls.Point(v, VesselAutopilot.AutopilotMode.Maneuver);
             if (M(low, "조준\\s*해제|가만히|^정지$|stability|자유$"))
                 return busy ? BusyMessage() : Controls.Point(v, VesselAutopilot.AutopilotMode.StabilityAssist);
 
@@ -246,7 +246,8 @@ namespace KORA
             bool land = M(low, "착륙|내려앉|^착지|^ㅊㅈ");
             bool abort = busy && !LooksLikeQuestion(low) && M(low, "중단|멈춰|비상");
             if (!launch && !circ && !ap.Success && !pe.Success && !node && !land && !abort) return null;
-            if (busy && (launch || abort)) return MissionCommands.Launch(v, Km(low, -1), 90);
+            if (busy && abort) return Controls.Abort(v);
+            if (busy && launch) return MissionCommands.Launch(v, Km(low, -1), 90);
             if (busy) return BusyMessage();
 
             if (node) return MissionCommands.ExecuteNode(v);

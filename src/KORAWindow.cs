@@ -69,6 +69,13 @@ namespace KORA
             KORACore.Touch();
         }
 
+        private void OnCouple(GameEvents.FromToAction<Part, Part> action)
+        {
+            // Update announces it once the merged vessel is active.
+            if (!KORACore.Online) return;
+            pendingDock = (action.from.vessel == FlightGlobals.ActiveVessel ? action.to.vessel : action.from.vessel).vesselName;
+        }
+
         private void OnUndock(Vessel oldVessel, Vessel newVessel)
         {
             // Announce only while online and only when both halves carry a core.

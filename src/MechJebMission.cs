@@ -19,6 +19,14 @@ namespace KORA
         double startedAt;
         bool kicked;
 
+        public MechJebMission(Vessel v, Kind kind, double altitude, double heading)
+            : base(kind == Kind.Ascent ? "MechJeb 상승" : kind == Kind.Node ? "MechJeb 기동 노드 실행" : "MechJeb 착륙", v)
+        {
+            this.kind = kind;
+            this.altitude = altitude;
+            this.heading = heading;
+        }
+
         public override void Begin()
         {
             // startedAt times the 5 s launch kick and the 1 s grace before an idle module counts
