@@ -9,7 +9,7 @@ namespace KORA.Example
     {
         public static int Main(string[] args)
         {
-            var game = new Game(Directory.GetCurrentDirectory(), Array.IndexOf(args, "--mechjeb") >= 0);
+            var game = new GameHost(Directory.GetCurrentDirectory(), Array.IndexOf(args, "--mechjeb") >= 0);
             game.RealTime = true;
             string line;
             while ((line = Console.ReadLine()) != null)

@@ -152,8 +152,8 @@ namespace KORA
 
             if (M(low, "^(도움말|도와줘|명령어|무엇을 할 수 있어|뭘 할 수 있어)\\s*[?？]?$")) return Help;
             if (M(low, "^(누구|너 누구야|넌 누구야|researcher|소개)\\s*[?？]?$")) return Lines.Who();
-            if (M(low, "^(유머|humor)\\s*[?？]?$")) return SetPersona(Num(low, @"(\d+)", -1), -1);
-            if (M(low, "^(정직도|honesty)\\s*[?？]?$")) return SetPersona(-1, Num(low, @"(\d+)", -1));
+            if (M(low, "^(유머|humor)\\s*\\d*\\s*%?\\s*[?？]?$")) return SetPersona(Num(low, @"(\d+)", -1), -1);
+            if (M(low, "^(정직도|honesty)\\s*\\d*\\s*%?\\s*[?？]?$")) return SetPersona(-1, Num(low, @"(\d+)", -1));
 
             var v = KORACore.Controllable(out var why);
             if (v == null) return SmallTalk(low, null) ?? why;

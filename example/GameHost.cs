@@ -11,7 +11,7 @@ namespace KORA.Example
 {
     // Does the game's part on the stand-in (stubs/KSP): loads the mod's assembly and addons,
     // builds one craft on Kerbin's pad with the KORA core part, runs frames and types for the pilot.
-    public class Game
+    public class GameHost
     {
         const string SavePath = "saves/persistent.sfs";
 
@@ -25,15 +25,16 @@ namespace KORA.Example
         /// When set, frames are paced at about 50 a second of real time.
         /// </summary>
         public bool RealTime;
-        public Action<string> Output = Console.WriteLine;
+        public readonly Action<string> Output;
 
         readonly string root;
         List<ChatEntry> shownLog;
         int shown;
 
-        public Game(string root, bool mechjeb)
+        public GameHost(string root, bool mechjeb, Action<string> output = null)
         {
             this.root = root;
+            Output = output ?? Console.WriteLine;
             KSPUtil.ApplicationRootPath = root.TrimEnd('/') + "/";
             HighLogic.LoadedScene = GameScenes.LOADING;
             Register(typeof(ModuleKORA).Assembly, "KORA");
@@ -42,6 +43,9 @@ namespace KORA.Example
 
             HighLogic.LoadedScene = GameScenes.FLIGHT;
             GameEvents.onGameSceneLoadRequested.Fire(GameScenes.FLIGHT);
+            // The toolbar is made anew with each scene and is ready once the scene is up.
+            ApplicationLauncher.Instance = new ApplicationLauncher();
+            ApplicationLauncher.Ready = false;
 
             var sun = new CelestialBody { bodyName = "Sun", Radius = 261600000, gravParameter = 1.1723328e18 };
             Kerbin = Body("Kerbin", 600000, 3.5316e12, 70000, sun, 13599840256, 9203545);
@@ -62,7 +66,6 @@ namespace KORA.Example
             foreach (PartModule m in Modules()) m.OnStart(PartModule.StartState.PreLaunch);
             Addons.AddRange(Create(KSPAddon.Startup.Flight));
             foreach (MonoBehaviour a in Addons) Call(a, "Start");
-            ApplicationLauncher.Instance = new ApplicationLauncher();
             ApplicationLauncher.Ready = true;
             GameEvents.onGUIApplicationLauncherReady.Fire();
             PrintChat();
@@ -119,7 +122,7 @@ namespace KORA.Example
             {
                 vesselName = "KORA 시험기", vesselType = VesselType.Ship, situation = Vessel.Situations.PRELAUNCH,
                 mainBody = Kerbin, altitude = 70, radarAltitude = 2, totalMass = 6, currentStage = 2,
-                loaded = true, directSunlight = true,
+                loaded = true, directSunlight = true, patchedConicSolver = new PatchedConicSolver(),
                 CoMD = new Vector3d(0, Kerbin.Radius + 70, 0),
             };
             v.orbit = new Orbit { referenceBody = Kerbin, semiMajorAxis = 300035, eccentricity = 1,
@@ -233,7 +236,7 @@ namespace KORA.Example
             for (int i = 0; i < n; i++) Frame();
         }
 
-        // Runs frames until the brain is idle (two minutes of frames at the most).
+        // Runs frames until the brain and every coroutine are idle (two minutes of frames at the most).
         public void WaitForBrain()
         {
             for (int i = 0; i < 6000 && (Brain.Busy || Busy()); i++) Frame();
@@ -262,6 +265,7 @@ namespace KORA.Example
         public void Input(string line)
         {
             Match field = Regex.Match(line, "^([A-Za-z][A-Za-z0-9]*)=(.*)$");
+            WaitForBrain();
             if (line == "?")
             {
                 foreach (string s in GUI.Drawn) Output("  " + s);
@@ -283,7 +287,6 @@ namespace KORA.Example
             }
             else
             {
-                WaitForBrain();
                 GUI.Type("KORAInput", line);
                 Frame();
                 GUI.PressKey(KeyCode.Return);
