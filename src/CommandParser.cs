@@ -246,7 +246,7 @@ namespace KORA
             bool land = M(low, "착륙|내려앉|^착지|^ㅊㅈ");
             bool abort = busy && !LooksLikeQuestion(low) && M(low, "중단|멈춰|비상");
             if (!launch && !circ && !ap.Success && !pe.Success && !node && !land && !abort) return null;
-            if (busy && abort) return Controls.Abort(v);
+            if (busy && abort) return Controls.Abort(v) ?? ""; // "" ends the parse: Finish has spoken
             if (busy && launch) return MissionCommands.Launch(v, Km(low, -1), 90);
             if (busy) return BusyMessage();
 
