@@ -236,10 +236,15 @@ namespace KORA.Example
             for (int i = 0; i < n; i++) Frame();
         }
 
-        // Runs frames until the brain and every coroutine are idle (two minutes of frames at the most).
+        // Runs frames until the brain and every coroutine are idle (two minutes at the most).
         public void WaitForBrain()
         {
-            for (int i = 0; i < 6000 && (Brain.Busy || Busy()); i++) Frame();
+            DateTime until = DateTime.UtcNow.AddMinutes(2);
+            while ((Brain.Busy || Busy()) && DateTime.UtcNow < until)
+            {
+                Frame();
+                if (!RealTime) Thread.Sleep(1);
+            }
         }
 
         static bool Busy()
