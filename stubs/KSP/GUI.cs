@@ -45,7 +45,6 @@ namespace UnityEngine
         public GUIStyle toggle = new GUIStyle();
         public GUIStyle textField = new GUIStyle();
         public GUIStyle window = new GUIStyle();
-        public GUIStyle box = new GUIStyle();
     }
 
     public sealed class GUILayoutOption
@@ -201,8 +200,6 @@ namespace UnityEngine
 
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { return scrollPosition; }
         public static void EndScrollView() { }
         public static void FlexibleSpace() { }

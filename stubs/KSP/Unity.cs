@@ -10,7 +10,6 @@ namespace UnityEngine
     {
         public string name;
         public static void DontDestroyOnLoad(Object target) { }
-        public static void Destroy(Object target) { }
     }
 
     public class Component : Object
@@ -105,7 +104,6 @@ namespace UnityEngine
     {
         public static void Log(object message) { Console.Error.WriteLine(message); }
         public static void LogWarning(object message) { Console.Error.WriteLine("[warning] " + message); }
-        public static void LogError(object message) { Console.Error.WriteLine("[error] " + message); }
         public static void LogException(Exception exception) { Console.Error.WriteLine("[exception] " + exception); }
     }
 
@@ -120,9 +118,6 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public const float PI = (float)Math.PI;
-        public const float Deg2Rad = PI / 180f;
-        public const float Rad2Deg = 180f / PI;
         public static float Clamp01(float v) { return v < 0f ? 0f : v > 1f ? 1f : v; }
         public static float Clamp(float v, float min, float max) { return v < min ? min : v > max ? max : v; }
         public static int Min(int a, int b) { return a < b ? a : b; }
@@ -268,7 +263,6 @@ namespace UnityEngine
             pixels = new Color[width * height];
         }
         public void SetPixel(int x, int y, Color color) { pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) { return pixels[y * width + x]; }
         public void Apply() { }
     }
 }

@@ -56,8 +56,6 @@ namespace OllamaStandIn
 
         public string BaseUrl { get { return "http://127.0.0.1:" + Port; } }
 
-        public IReadOnlyList<string> Models { get { return models; } }
-
         public void Start()
         {
             listener.Start();
