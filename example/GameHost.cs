@@ -240,16 +240,11 @@ namespace KORA.Example
         public void WaitForBrain()
         {
             DateTime until = DateTime.UtcNow.AddMinutes(2);
-            while ((Brain.Busy || Busy()) && DateTime.UtcNow < until)
+            while ((Brain.Busy || MonoBehaviour.RunningCoroutines > 0) && DateTime.UtcNow < until)
             {
                 Frame();
                 if (!RealTime) Thread.Sleep(1);
             }
-        }
-
-        static bool Busy()
-        {
-            return MonoBehaviour.RunningCoroutines > 0;
         }
 
         void PrintChat()
