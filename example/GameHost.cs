@@ -125,8 +125,9 @@ namespace KORA.Example
                 loaded = true, directSunlight = true, patchedConicSolver = new PatchedConicSolver(),
                 CoMD = new Vector3d(0, Kerbin.Radius + 70, 0),
             };
-            v.orbit = new Orbit { referenceBody = Kerbin, semiMajorAxis = 300035, eccentricity = 1,
-                                  ApA = 70, PeA = -Kerbin.Radius, ApR = Kerbin.Radius + 70, PeR = 0 };
+            // Standing on the pad, turning with Kerbin: a closed orbit whose apoapsis is the pad.
+            v.orbit = new Orbit { referenceBody = Kerbin, semiMajorAxis = 300817, eccentricity = 0.9948,
+                                  ApA = 70, PeA = 1565 - Kerbin.Radius, ApR = Kerbin.Radius + 70, PeR = 1565 };
 
             ConfigNode cfg = ConfigNode.Load(Path.Combine(root, "GameData/KORA/Parts/KORA_Core.cfg")).GetNode("PART");
             Part core = AddPart(v, cfg.GetValue("name"), cfg.GetValue("title"), 2);

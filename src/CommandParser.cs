@@ -73,7 +73,7 @@ namespace KORA
         {
             string low = s.ToLowerInvariant();
             if (LooksLikeQuestion(s)) return false;
-            if (M(low, "(스로틀|추력|출력)\\D*\\d|풀\\s*스로틀|스테이지|stage")) return true;
+            if (M(low, "(스로틀|추력|출력)\\D*\\d|풀\\s*스로틀|엔진\\s*(꺼|끄)|스테이지|stage")) return true;
             if (M(low, "sas|rcs|낙하산|parachute|태양|solar|기어|착륙\\s*다리|gear|조명|라이트|light|브레이크|brake") && OnOff(low).HasValue) return true;
             if (M(low, "순행|프로그레이드|역행|retrograde|노멀|normal|방사|radial|타겟|target|기동\\s*방향|maneuver") && M(low, "돌려|향해|맞춰|고정|point")) return true;
             if (M(low, "궤도|발사|launch|원궤도|circ|원지점|근지점|apoapsis|periapsis|노드|착륙|내려앉")) return true;
@@ -171,6 +171,8 @@ namespace KORA
 
             if (M(low, "^(풀\\s*스로틀|전력|출력\\s*최대|throttle\\s*(to\\s*)?max)$"))
                 return busy ? BusyMessage() : Controls.SetThrottle(v, 100f);
+            if (M(low, "엔진\\s*(꺼|끄)"))
+                return busy ? BusyMessage() : Controls.SetThrottle(v, 0f);
             var tm = M(low, "(스로틀|추력|출력)\\D*(\\d+)");
             if (tm)
             {
@@ -247,7 +249,7 @@ namespace KORA
             bool abort = busy && !LooksLikeQuestion(low) && M(low, "중단|멈춰|비상");
             if (!launch && !circ && !ap.Success && !pe.Success && !node && !land && !abort) return null;
             if (busy && abort) return Controls.Abort(v) ?? ""; // "" ends the parse: Finish has spoken
-            if (busy && launch) return MissionCommands.Launch(v, Km(low, -1), 90);
+            if (busy && launch && !circ) return MissionCommands.Launch(v, Km(low, -1), 90);
             if (busy) return BusyMessage();
 
             if (node) return MissionCommands.ExecuteNode(v);
@@ -258,7 +260,7 @@ namespace KORA
                 return MissionCommands.ChangeOrbit(v, ap.Success,
                     double.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture));
             }
-            if (launch) return MissionCommands.Launch(v, Km(low, -1), M(low, "수평|옆|동쪽") ? 0f : 90f);
+            if (launch) return MissionCommands.Launch(v, Km(low, -1), M(low, "수평|옆") ? 0f : 90f);
             return MissionCommands.Land(v);
         }
 

@@ -139,7 +139,7 @@ namespace KORA
         {
             // Chooses the splashdown word over the landing word.
             string how = splashed ? "착수" : "착륙";
-            return Pick(new[] { body + " 표면 " + how + "을 확인했습니다." }, new[] { body + " 표면 " + how + ". 기체 무사합니다." },
+            return Pick(new[] { body + " 표면 " + how + (splashed ? "를" : "을") + " 확인했습니다." }, new[] { body + " 표면 " + how + ". 기체 무사합니다." },
                 new[] { body + " 표면 " + how + ". 부품 수가 출발 때와 같길 바랍니다." });
         }
     }

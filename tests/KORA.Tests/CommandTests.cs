@@ -49,6 +49,7 @@ namespace KORA.Tests
             Assert.Equal(1f, game.Vessel.ctrlState.mainThrottle);
             game.Ask("스로틀 250");
             Assert.Equal(1f, game.Vessel.ctrlState.mainThrottle);
+            Assert.Equal("스로틀 0%로 맞췄습니다.", game.Ask("엔진 꺼"));
 
             game.Ask("스테이지");
             Assert.StartsWith("스테이지 활성화", game.Ask("/y"));
@@ -144,6 +145,7 @@ namespace KORA.Tests
             Assert.True(CommandParser.LooksLikeAction("프로그레이드로 돌려"));
             Assert.True(CommandParser.LooksLikeAction("80km 궤도로 발사"));
             Assert.True(CommandParser.LooksLikeAction("액션 그룹 2"));
+            Assert.True(CommandParser.LooksLikeAction("엔진 꺼"));
             Assert.False(CommandParser.LooksLikeAction("안녕하세요"));
             Assert.False(CommandParser.LooksLikeAction("SAS가 뭐야"));
             Assert.False(CommandParser.LooksLikeAction("스로틀 50 돼?"));

@@ -12,7 +12,7 @@ namespace KORA.Tests
         public void LaunchCountsDownIgnitesRetargetsAndAborts()
         {
             GameHost game = Harness.Awake();
-            Assert.Equal("80km 궤도 발사를 실행할까요? /y 확인, /n 취소.", game.Ask("80km 궤도로 발사"));
+            Assert.Equal("80km 궤도 발사를 실행할까요? /y 확인, /n 취소.", game.Ask("동쪽으로 80km 궤도로 발사"));
             Assert.Equal("목표 고도 80.0km, 방위 90°로 발사합니다.", game.Ask("/y"));
             Assert.IsType<Launch>(MissionRunner.Current);
             game.Frames(200);
@@ -23,6 +23,7 @@ namespace KORA.Tests
 
             Assert.Equal("상승 목표를 100.0km로 변경했습니다.", game.Ask("100km 궤도로 발사"));
             Assert.StartsWith("'궤도 발사' 수행 중입니다.", game.Ask("스로틀 50"));
+            Assert.StartsWith("'궤도 발사' 수행 중입니다.", game.Ask("원궤도화"));
             game.Vessel.orbit.ApA = 100000;
             game.Frame();
             Assert.StartsWith("원지점 100.0km 도달", KORACore.Log[KORACore.Log.Count - 1].Text);
