@@ -269,6 +269,7 @@ namespace KORA.Example
             WaitForBrain();
             if (line == "?")
             {
+                Frame();
                 foreach (string s in GUI.Drawn) Output("  " + s);
             }
             else if (line.StartsWith("[") && line.EndsWith("]"))

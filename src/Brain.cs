@@ -834,7 +834,7 @@ namespace KORA
 
                         // a reply that only NAMES the launch tool still owes the
                         // user the action: request its confirmation for real
-                        string mentioned = ran == 0 && !MissionRunner.Busy
+                        string mentioned = ran == 0 && !MissionRunner.Busy && !KORACore.TalkMode
                             ? MentionedConfirmTool(say) : null;
 
                         say = TrimReply(HumanizeToolNames(say));

@@ -74,6 +74,7 @@ namespace UnityEngine
         public static bool enabled = true;
 
         static string nextName = "";
+        static int sliders;
         static string focused = "";
         static readonly List<string> clicks = new List<string>();
         static bool clicked;
@@ -87,6 +88,7 @@ namespace UnityEngine
         public static void Click(string text) { clicks.Add(text); }
 
         // Host API: text typed into the field named (SetNextControlName) controlName; the field takes focus.
+        // A slider drawn without a name is named by its order in the frame (slider1, slider2, …) and takes a number.
         public static void Type(string controlName, string text) { typed[controlName] = text; }
 
         // Host API: a key pressed; Event.current carries it while the frame is drawn.
@@ -103,6 +105,7 @@ namespace UnityEngine
             Drawn = frame;
             frame = new List<string>();
             nextName = "";
+            sliders = 0;
             return result;
         }
 
@@ -137,6 +140,12 @@ namespace UnityEngine
                 return text;
             }
             return value;
+        }
+
+        internal static void NameSlider()
+        {
+            sliders++;
+            if (nextName.Length == 0) nextName = "slider" + sliders;
         }
 
         internal static string Named(string kind)
@@ -194,7 +203,13 @@ namespace UnityEngine
 
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options)
         {
-            GUI.Record("slider: " + value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            GUI.NameSlider();
+            string kind = GUI.Named("slider");
+            float typed;
+            if (float.TryParse(GUI.TakeText(null), System.Globalization.NumberStyles.Float,
+                               System.Globalization.CultureInfo.InvariantCulture, out typed))
+                value = Math.Min(Math.Max(typed, leftValue), rightValue);
+            GUI.Record(kind + ": " + value.ToString(System.Globalization.CultureInfo.InvariantCulture));
             return value;
         }
 

@@ -61,6 +61,8 @@ namespace KORA.Tests
             game.Ask("/talk on");
             Assert.Equal("스로틀 조절 {\"percent\": 90}", game.Ask("set_throttle {\"percent\": 90}"));
             Assert.Equal(0.4f, game.Vessel.ctrlState.mainThrottle, 3);
+            Assert.Equal("궤도 발사 얘기 좀 해줘", game.Ask("launch_to_orbit 얘기 좀 해줘"));
+            Assert.False(Confirm.Has);
         }
 
         [Fact]
@@ -130,6 +132,8 @@ namespace KORA.Tests
             Assert.Contains(GUI.Drawn, l => l.StartsWith("label: 기본  qwen3:8b: 정상 ("));
             game.Input("[ MechJeb가 있으면 MechJeb로 비행]");
             game.Input("KORASetEmbed=off");
+            game.Input("slider1=70");
+            game.Input("slider2=85");
             game.Input("[저장하고 적용]");
             Assert.Equal("설정을 저장했습니다. 두뇌: qwen3:8b.", KORACore.Log.Last(e => e.Text.StartsWith("설정을")).Text);
             Assert.Equal("ollama", Brain.Provider);
@@ -139,6 +143,8 @@ namespace KORA.Tests
             string saved = System.IO.File.ReadAllText(KSPUtil.ApplicationRootPath + "GameData/KORA/PluginData/settings.cfg");
             Assert.Contains("llm = ollama", saved);
             Assert.Contains("mechjeb = False", saved);
+            Assert.Contains("humor = 70", saved);
+            Assert.Contains("honesty = 85", saved);
 
             game.Input("KORASetModel=qwen9");
             game.Input("[되돌리기]");
