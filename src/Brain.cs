@@ -744,6 +744,8 @@ namespace KORA
             if (model == null) error = "모든 모델이 한도 소진 상태";
             bool finalText = false;
             int ran = 0;
+            // models that failed this request: each is asked once, however short its rest
+            List<string> failed = new List<string>();
 
             for (int round = 0; round < MaxRounds && !finalText && error == null; round++)
             {
@@ -782,9 +784,10 @@ namespace KORA
                         && CoolDown(model, err, out why))
                     {
                         // CoolDown has just put the failing model to rest, so PickModel returns
-                        // the next model still available, or null. PickModel also updates
-                        // lastModel for the HUD.
-                        string alt = PickModel();     // free-limit hit: don't repeat it
+                        // the next model still available that has not failed this request, or
+                        // null. PickModel also updates lastModel for the HUD.
+                        failed.Add(model);
+                        string alt = PickModel(failed);     // free-limit hit: don't repeat it
                         if (alt != null)
                         {
                             Debug.Log("[KORA] model switch " + model + " -> " + alt
@@ -981,12 +984,13 @@ namespace KORA
             done(verdict);
         }
 
-        static string PickModel()
+        static string PickModel(List<string> skip = null)
         {
             List<string> chain = Chain();
             for (int i = 0; i < chain.Count; i++)
             {
                 DateTime until;
+                if (skip != null && skip.Contains(chain[i])) continue;
                 if (!cooldown.TryGetValue(chain[i], out until) || DateTime.UtcNow >= until)
                 { lastModel = chain[i]; return chain[i]; }
             }

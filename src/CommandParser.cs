@@ -245,7 +245,7 @@ namespace KORA
             var ap = Regex.Match(low, @"(원지점|apoapsis|\bap\b)\D*(\d+(?:\.\d+)?)", I);
             var pe = Regex.Match(low, @"(근지점|periapsis|\bpe\b)\D*(\d+(?:\.\d+)?)", I);
             bool node = M(low, "기동\\s*노드|노드");
-            bool land = M(low, "착륙|내려앉|^착지|^ㅊㅈ");
+            bool land = M(low, "착륙(?!\\s*다리)|내려앉|^착지|^ㅊㅈ");
             bool abort = busy && !LooksLikeQuestion(low) && M(low, "중단|멈춰|비상");
             if (!launch && !circ && !ap.Success && !pe.Success && !node && !land && !abort) return null;
             if (busy && abort) return Controls.Abort(v) ?? ""; // "" ends the parse: Finish has spoken

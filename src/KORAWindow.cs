@@ -93,6 +93,7 @@ namespace KORA
             GameEvents.onVesselsUndocking.Remove(OnUndock);
             if (button != null && ApplicationLauncher.Instance != null)
                 ApplicationLauncher.Instance.RemoveModApplication(button);
+            if (icon != null) Destroy(icon);   // a new one is made for each flight scene
             // Locks live in the global InputLockManager, so without this the ship controls stay
             // locked after the window goes away.
             SetLock(false);

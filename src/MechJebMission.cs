@@ -30,7 +30,8 @@ namespace KORA
         public override void Begin()
         {
             // startedAt times the 5 s launch kick and the 1 s grace before an idle module counts
-            // as finished.
+            // as finished. A module that does not resolve fails Begin before it is used, so the
+            // runner reports it and keeps nothing running.
             startedAt = UT;
             if (kind == Kind.Node)
             {
@@ -39,14 +40,14 @@ namespace KORA
                 {
                     throw new MissionError("기동 노드가 없습니다.");
                 }
-                module = MechJebBridge.Module(V, "NodeExecutor");
+                module = MechJebBridge.Module(V, "NodeExecutor") ?? throw new MissionError("MechJeb 모듈을 찾지 못했습니다.");
                 MechJebBridge.TrySet(module, "autowarp", true);
                 MechJebBridge.Call(module, "ExecuteOneNode", new object[] { MechJebBridge.Controller });
                 Say("MechJeb에 기동 노드 실행을 맡깁니다.");
             }
             else if (kind == Kind.Land)
             {
-                module = MechJebBridge.Module(V, "LandingAutopilot");
+                module = MechJebBridge.Module(V, "LandingAutopilot") ?? throw new MissionError("MechJeb 모듈을 찾지 못했습니다.");
                 MechJebBridge.TrySet(module, "deployGears", true);
                 // Chutes are only requested where the body has an atmosphere.
                 MechJebBridge.TrySet(module, "deployChutes", V.mainBody.atmosphere);
@@ -55,7 +56,7 @@ namespace KORA
             }
             else
             {
-                module = MechJebBridge.Module(V, "AscentAutopilot");
+                module = MechJebBridge.Module(V, "AscentAutopilot") ?? throw new MissionError("MechJeb 모듈을 찾지 못했습니다.");
                 MechJebBridge.SetEditable(module, "desiredOrbitAltitude", altitude);
                 // Inclination from the launch heading.
                 double inclination = heading <= 180 ? Math.Abs(90 - heading) : 180 - Math.Abs(270 - heading);
@@ -78,12 +79,6 @@ namespace KORA
                 MechJebBridge.AddUser(module);
                 Debug.Log("[KORA] MechJeb ascent target readback: " + MechJebBridge.GetEditable(module, "desiredOrbitAltitude"));
                 Say("MechJeb 상승 오토파일럿을 가동합니다. 목표 " + Telemetry.Alt(altitude) + ".");
-            }
-
-            // A null module fails Begin, so the runner reports it and keeps nothing running.
-            if (module == null)
-            {
-                throw new MissionError("MechJeb 모듈을 찾지 못했습니다.");
             }
         }
 

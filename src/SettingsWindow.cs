@@ -57,6 +57,9 @@ namespace KORA
             humor = KORACore.Humor;
             honesty = KORACore.Honesty;
             mechjeb = MechJebBridge.Enabled;
+            // A list or check still waiting would fill what is cleared here, so it is stopped.
+            StopAllCoroutines();
+            busy = false;
             available.Clear();
             checks.Clear();
             listStatus = "";
@@ -251,7 +254,9 @@ namespace KORA
                 if (!(model.StartsWith("gemini") || model.StartsWith("gemma-"))) model = "gemini-3.1-flash-lite";
             }
             // The model list and check results belong to the previous provider, so they are
-            // dropped.
+            // dropped, with a request still waiting for them.
+            StopAllCoroutines();
+            busy = false;
             available.Clear();
             checks.Clear();
             listStatus = "";

@@ -10,6 +10,7 @@ namespace UnityEngine
     {
         public string name;
         public static void DontDestroyOnLoad(Object target) { }
+        public static void Destroy(Object obj) { }
     }
 
     public class Component : Object
@@ -33,6 +34,7 @@ namespace UnityEngine
     {
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object waitingOn;
+        internal MonoBehaviour owner;
         public bool finished { get; internal set; }
     }
 
@@ -46,10 +48,16 @@ namespace UnityEngine
         // As in Unity, the routine runs at once up to its first yield.
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            Coroutine c = new Coroutine();
+            Coroutine c = new Coroutine { owner = this };
             c.stack.Push(routine);
             if (Step(c)) running.Add(c); else c.finished = true;
             return c;
+        }
+
+        public void StopAllCoroutines()
+        {
+            foreach (Coroutine c in running.ToArray())
+                if (c.owner == this) { c.finished = true; running.Remove(c); }
         }
 
         // Host API: steps every running coroutine once (one frame).

@@ -89,6 +89,33 @@ namespace KORA.Tests
             // The resting model is skipped without a second notice.
             Assert.Equal("스로틀 30%로 맞췄습니다.", game.Ask("set_throttle {\"percent\": 30}"));
             Assert.Equal(0.3f, game.Vessel.ctrlState.mainThrottle, 3);
+
+            // Each model is asked once a request, though the first is back from its rest when the
+            // slow second one fails: the request ends.
+            var asked = new System.Collections.Generic.List<string>();
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            string url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)free.LocalEndpoint).Port + "/";
+            free.Stop();
+            var http = new System.Net.HttpListener();
+            http.Prefixes.Add(url);
+            http.Start();
+            System.Threading.Tasks.Task.Run(async () =>
+            {
+                while (true)
+                {
+                    var ctx = await http.GetContextAsync();
+                    string model = System.Text.Json.JsonDocument.Parse(ctx.Request.InputStream).RootElement.GetProperty("model").GetString();
+                    lock (asked) asked.Add(model);
+                    if (model == "slow") await System.Threading.Tasks.Task.Delay(31000);
+                    ctx.Response.StatusCode = 503;
+                    ctx.Response.Close();
+                }
+            });
+            game = Harness.Awake("llm = openai;llmKey = k;llmModel = quick;llmFallback = slow;llmUrl = " + Uri.EscapeDataString(url));
+            Assert.StartsWith("[두뇌] quick 서버 혼잡 (30초 뒤 복귀) → slow 로 전환합니다.\n두뇌 연결 실패 (", game.Ask("안녕"));
+            Assert.Equal(new[] { "quick", "slow" }, asked);
+            http.Close();
         }
 
         [Fact]
@@ -166,6 +193,19 @@ namespace KORA.Tests
             game.Frame();
             Assert.Contains("label: 기본  gemini-9-pro: 이름 오류", GUI.Drawn);
             Assert.Contains(GUI.Drawn, l => l.StartsWith("label: 예비1 gemini-3.1-flash-lite: 정상 ("));
+            // A check still waiting when the provider is switched is dropped, and the buttons work again.
+            var held = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            held.Start();
+            game.Input("KORASetUrl=http://127.0.0.1:" + ((System.Net.IPEndPoint)held.LocalEndpoint).Port + "/v1");
+            GUI.Click("모델 확인 (실제 호출)");
+            game.Frame();
+            GUI.Click("Ollama (로컬)");
+            game.Frame();
+            held.AcceptTcpClient().Close();
+            held.Stop();
+            game.WaitForBrain();
+            game.Frame();
+            Assert.Contains("button: 모델 확인 (실제 호출)", GUI.Drawn);
             game.Input("[닫기]");
             Assert.False(SettingsWindow.Visible);
         }

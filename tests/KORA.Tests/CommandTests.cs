@@ -91,6 +91,9 @@ namespace KORA.Tests
             Assert.True(game.Vessel.ActionGroups[KSPActionGroup.Gear]);
             game.Ask("기어 올려");
             Assert.False(game.Vessel.ActionGroups[KSPActionGroup.Gear]);
+            // The landing-legs wording is the gear, not a landing.
+            Assert.Equal("착륙 기어 내렸습니다.", game.Ask("착륙 다리 내려"));
+            Assert.True(game.Vessel.ActionGroups[KSPActionGroup.Gear]);
             game.Ask("조명 켜");
             Assert.True(game.Vessel.ActionGroups[KSPActionGroup.Light]);
 
