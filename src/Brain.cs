@@ -750,7 +750,7 @@ namespace KORA
             for (int round = 0; round < MaxRounds && !finalText && error == null; round++)
             {
                 string text = null;
-                bool stop = false;
+                bool thinkRetried = false;
                 while (true)
                 {
                     string err = null;
@@ -770,13 +770,13 @@ namespace KORA
                             + " does not accept reasoning_effort; retrying without it");
                         continue;   // same round, same messages: the model did nothing yet
                     }
-                    // stop limits this retry to once per round. After it, the request is sent
-                    // without the think flag.
-                    if (err != null && Provider == "ollama" && thinkParam && !stop
+                    // thinkRetried limits this retry to once per round. After it, the request is
+                    // sent without the think flag.
+                    if (err != null && Provider == "ollama" && thinkParam && !thinkRetried
                         && err.ToLowerInvariant().Contains("think"))
                     {
                         thinkParam = false;           // very old Ollama rejects the flag
-                        stop = true;                  // don't mistake this for a dead model
+                        thinkRetried = true;          // don't mistake this for a dead model
                         continue;
                     }
                     string why;
@@ -923,8 +923,8 @@ namespace KORA
             else
                 try
                 {
-                    object root2 = Json.Parse(req.downloadHandler.text);
-                    List<object> list = Json.Path(root2, provider == "openai" ? "data" : "models") as List<object>;
+                    object parsed = Json.Parse(req.downloadHandler.text);
+                    List<object> list = Json.Path(parsed, provider == "openai" ? "data" : "models") as List<object>;
                     if (list != null)
                         foreach (object o in list)
                         {
@@ -970,11 +970,11 @@ namespace KORA
             float start = Time.realtimeSinceStartup;
             yield return req.SendWebRequest();
             long code = req.responseCode;
-            string body2 = req.downloadHandler != null ? req.downloadHandler.text : "";
+            string detail = req.downloadHandler != null ? req.downloadHandler.text : "";
             string verdict;
             if (!req.isNetworkError && !req.isHttpError)
                 verdict = "정상 (" + (Time.realtimeSinceStartup - start).ToString("0.0") + "초)";
-            else if (code == 404 || body2.Contains("model name format") || body2.Contains("not found"))
+            else if (code == 404 || detail.Contains("model name format") || detail.Contains("not found"))
                 verdict = "이름 오류";
             else if (code == 429) verdict = "한도 초과";
             else if (code == 503) verdict = "서버 혼잡 (나중에 다시)";

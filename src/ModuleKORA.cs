@@ -154,11 +154,11 @@ namespace KORA
                 return;
             }
 
-            var node2 = node.AddNode(ChatNode);
+            var chat = node.AddNode(ChatNode);
             // With 75 entries this starts at 15 and writes entries 15 to 74.
             for (int i = Math.Max(0, log.Count - SavedEntries); i < log.Count; i++)
             {
-                node2.AddValue("e", Uri.EscapeDataString(log[i].Who) + "|"
+                chat.AddValue("e", Uri.EscapeDataString(log[i].Who) + "|"
                                   + Uri.EscapeDataString(log[i].Text));
             }
         }

@@ -74,7 +74,7 @@ namespace KORA {
             var intents = new List<Intent>(); var knSend = new List<string>();
             var skills = new List<Skill>();
             try { ReadIntents(Path.Combine(Dir, "intents.txt"), ex, intents); ReadKnowledge(Path.Combine(Dir, "knowledge.txt"), kn, knSend); ReadSkills(Path.Combine(Dir, "skills.txt"), sk, skills); }
-            catch (Exception ex2) { Debug.LogWarning("[KORA] router files: " + ex2.Message); }
+            catch (Exception e) { Debug.LogWarning("[KORA] router files: " + e.Message); }
             // The order examples, then knowledge, then skills must match the slicing after the
             // reply, which splits the one vector list back by these counts.
             var all = new List<string>(ex); all.AddRange(kn); all.AddRange(sk);
@@ -241,13 +241,13 @@ namespace KORA {
             return s;
         }
 
-        static Match0 Number(string low) {
+        static FoundNumber Number(string low) {
             // Takes the first digit run with an optional decimal part; a sign is never part of the
             // match.
             var m = Regex.Match(low, @"(\d+(?:\.\d+)?)");
-            return m.Success ? new Match0 { Value = double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) } : null;
+            return m.Success ? new FoundNumber { Value = double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) } : null;
         }
-        class Match0 { public double Value; }
+        class FoundNumber { public double Value; }
 
         // match every placeholder in the command: nothing determinable -> send to the model
         static Dictionary<string, object> FillArgs(Intent it, string text) {
@@ -259,7 +259,7 @@ namespace KORA {
                 // argument; without a match the whole command goes to the model.
                 if (kv.Key == "need") { if (Regex.IsMatch(low, spec)) continue; else return null; }
                 if (spec == "$pct") {
-                    Match0 n = Number(low);
+                    FoundNumber n = Number(low);
                     if (n != null) { args[kv.Key] = n.Value; continue; }
                     // A number found in the text wins over these words, so "max 50" gives 50.
                     if (Regex.IsMatch(low, "풀|최대|max|full")) { args[kv.Key] = 100.0; continue; }
@@ -267,7 +267,7 @@ namespace KORA {
                     return null;
                 }
                 if (spec.StartsWith("$km")) {
-                    Match0 n = Number(low);
+                    FoundNumber n = Number(low);
                     if (n != null) { args[kv.Key] = n.Value; continue; }
                     // "$km?N" supplies N when the text has no number. Example: "$km?80" gives 80.
                     if (spec.StartsWith("$km?")) { args[kv.Key] = double.Parse(spec.Substring(4), CultureInfo.InvariantCulture); continue; }

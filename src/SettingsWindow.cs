@@ -188,9 +188,9 @@ namespace KORA
                         string name = available[i];
                         // A filled dot marks a name used as the main model or anywhere in the
                         // fallback list.
-                        bool inedit = (name == model) || InFallback(name);
+                        bool inUse = (name == model) || InFallback(name);
 
-                        if (GUILayout.Button((inedit ? "● " : "○ ") + name, button))
+                        if (GUILayout.Button((inUse ? "● " : "○ ") + name, button))
                             Pick(name);
                     }
                     GUILayout.EndScrollView();
