@@ -670,8 +670,7 @@ namespace KORA
             return r;
         }
 
-        static readonly System.Collections.Generic.Queue<ChatEntry> pending =
-            new System.Collections.Generic.Queue<ChatEntry>();
+        static readonly Queue<ChatEntry> pending = new Queue<ChatEntry>();
 
         static IEnumerator Guard(IEnumerator inner)
         {

@@ -173,8 +173,7 @@ namespace KORA
                 return busy ? BusyMessage() : Controls.SetThrottle(v, 100f);
             if (M(low, "엔진\\s*(꺼|끄)"))
                 return busy ? BusyMessage() : Controls.SetThrottle(v, 0f);
-            var tm = M(low, "(스로틀|추력|출력)\\D*(\\d+)");
-            if (tm)
+            if (M(low, "(스로틀|추력|출력)\\D*(\\d+)"))
             {
                 if (busy) return BusyMessage();
                 int p = Num(low, @"(\d+)", -1);

@@ -42,7 +42,7 @@ namespace KORA
                 }
                 module = MechJebBridge.Module(V, "NodeExecutor") ?? throw new MissionError("MechJeb 모듈을 찾지 못했습니다.");
                 MechJebBridge.TrySet(module, "autowarp", true);
-                MechJebBridge.Call(module, "ExecuteOneNode", new object[] { MechJebBridge.Controller });
+                MechJebBridge.Call(module, "ExecuteOneNode", MechJebBridge.Controller);
                 Say("MechJeb에 기동 노드 실행을 맡깁니다.");
             }
             else if (kind == Kind.Land)
@@ -51,7 +51,7 @@ namespace KORA
                 MechJebBridge.TrySet(module, "deployGears", true);
                 // Chutes are only requested where the body has an atmosphere.
                 MechJebBridge.TrySet(module, "deployChutes", V.mainBody.atmosphere);
-                MechJebBridge.Call(module, "LandUntargeted", new object[] { MechJebBridge.Controller });
+                MechJebBridge.Call(module, "LandUntargeted", MechJebBridge.Controller);
                 Say("MechJeb 착륙 오토파일럿을 가동합니다.");
             }
             else
@@ -164,11 +164,11 @@ namespace KORA
             {
                 if (kind == Kind.Node)
                 {
-                    MechJebBridge.Call(module, "Abort", new object[0]);
+                    MechJebBridge.Call(module, "Abort");
                 }
                 else if (kind == Kind.Land)
                 {
-                    MechJebBridge.Call(module, "StopLanding", new object[0]);
+                    MechJebBridge.Call(module, "StopLanding");
                 }
                 else
                 {

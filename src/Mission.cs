@@ -257,9 +257,8 @@ namespace KORA
                     if (mag < 0.3 || mag > best + 1d)
                     {
                         Throttle(0);
-                        double miss = mag;
                         node.RemoveSelf();
-                        Say("기동 완료. 오차 " + miss.ToString("0.0") + " m/s입니다.");
+                        Say("기동 완료. 오차 " + mag.ToString("0.0") + " m/s입니다.");
                         return true;
                     }
                     best = Math.Min(best, mag);

@@ -107,7 +107,7 @@ namespace KORA {
             for (int i = 0; i < texts.Count; i++) input.Add(texts[i]);
             // num_gpu 0 keeps Ollama on the CPU, and keep_alive holds the model loaded between
             // requests.
-            string body = Json.Serialize(Json.Obj(new object[] { "model", Model, "input", input, "keep_alive", "30m", "options", Json.Obj(new object[] { "num_gpu", 0 }) }));
+            string body = Json.Serialize(Json.Obj("model", Model, "input", input, "keep_alive", "30m", "options", Json.Obj("num_gpu", 0)));
             var req = new UnityWebRequest(Url.TrimEnd('/') + "/api/embed", "POST");
             req.uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(body));
             req.downloadHandler = new DownloadHandlerBuffer();
@@ -121,7 +121,7 @@ namespace KORA {
             string text = req.downloadHandler.text; req.Dispose();
             List<float[]> vecs = null; string err = null;
             try {
-                var list = Json.Path(Json.Parse(text), new object[] { "embeddings" }) as List<object>;
+                var list = Json.Path(Json.Parse(text), "embeddings") as List<object>;
                 if (list == null) throw new FormatException("embeddings 없음");
                 vecs = new List<float[]>();
                 for (int i = 0; i < list.Count; i++) vecs.Add(Normalize((List<object>)list[i]));
