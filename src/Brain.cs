@@ -531,8 +531,8 @@ namespace KORA
         static string UserLine(string result)
         {
             // Only the question after the protocol prefix is shown to the pilot.
-            if (result.StartsWith("needs_confirm: "))
-                return result.Substring("needs_confirm: ".Length);
+            if (result.StartsWith(LlmTools.NeedsConfirm))
+                return result.Substring(LlmTools.NeedsConfirm.Length);
             // 7 is the length of "error: ".
             if (result.StartsWith("error: ")) return result.Substring(7);
             return result;

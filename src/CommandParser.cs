@@ -108,7 +108,7 @@ namespace KORA
             else if (Confirm.Has && (low == "ㅛ" || low == "ㅜ"))
                 low = JamoToQwerty(low); // 답하려는 상황이 분명하면 한글 입력에서도 y/n부터 처리
 
-            // 1) 확인·취소. 확인 대기 중일 때만 yes/no 의 의미를 가진다.
+            // 확인·취소. 확인 대기 중일 때만 yes/no 의 의미를 가진다.
             if (Confirm.Has)
             {
                 if (low == "/y" || In(low, Yes))

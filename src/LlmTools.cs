@@ -290,7 +290,7 @@ namespace KORA
                     double alt = MissionCommands.DefaultOrbitKm(v.mainBody);
                     var r = MissionCommands.Launch(v, alt, 90);
                     return Confirm.Has
-                        ? "needs_confirm: 먼저 " + alt.ToString("0") + "km 궤도에 오른 뒤 전이를 계획하겠습니다. " + r
+                        ? NeedsConfirm + "먼저 " + alt.ToString("0") + "km 궤도에 오른 뒤 전이를 계획하겠습니다. " + r
                         : "error: " + r;
                 }
 
