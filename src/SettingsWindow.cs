@@ -57,13 +57,18 @@ namespace KORA
             humor = KORACore.Humor;
             honesty = KORACore.Honesty;
             mechjeb = MechJebBridge.Enabled;
-            // A list or check still waiting would fill what is cleared here, so it is stopped.
+            DropResults();
+            loaded = true;
+        }
+
+        // The model list and check results, with a request still waiting to fill them.
+        void DropResults()
+        {
             StopAllCoroutines();
             busy = false;
             available.Clear();
             checks.Clear();
             listStatus = "";
-            loaded = true;
         }
 
         // ---- 게임이 키 입력을 가로채지 못하게 ---------------------------
@@ -254,12 +259,8 @@ namespace KORA
                 if (!(model.StartsWith("gemini") || model.StartsWith("gemma-"))) model = "gemini-3.1-flash-lite";
             }
             // The model list and check results belong to the previous provider, so they are
-            // dropped, with a request still waiting for them.
-            StopAllCoroutines();
-            busy = false;
-            available.Clear();
-            checks.Clear();
-            listStatus = "";
+            // dropped.
+            DropResults();
         }
 
         bool InFallback(string m)
